@@ -73,7 +73,7 @@ public sealed class WingetUpdateService
     public static IReadOnlyList<WingetPackageUpdate> ParsePackageTable(string output)
     {
         var lines = output.Split('\n').Select(line => line[(line.LastIndexOf('\r') + 1)..]).ToArray();
-        var dashes = Array.FindIndex(lines, 1, line => line.Length > 0 && line.Trim().Trim('-').Length == 0 && line.Contains("---"));
+        var dashes = Array.FindIndex(lines, 1, line => line.Contains("---") && line.Trim().Trim('-').Length == 0);
         var packages = new List<WingetPackageUpdate>();
         if (dashes < 1)
         {
