@@ -564,7 +564,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         var sourceNames = string.Join(", ", settings.Sources.Select(source => source.Name));
         var confirmation = MessageBox.Show(
-            $"The following folders will be copied to a new ZIP archive:\n\n{sourceNames}\n\nDestination:\n{settings.ArchivePath}\n\nThe original files will not be modified or deleted. Continue?",
+            $"The following folders will be copied to a new archive:\n\n{sourceNames}\n\nDestination:\n{settings.ArchivePath}\n\nThe original files will not be modified or deleted. Continue?",
             "Create file archive",
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);
