@@ -662,11 +662,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     {
                         TabInstallation.Visibility = Visibility.Visible;
                         // This shows the installation grid directly without checking its
-                        // navigation radio button. _activeTab keeps its previous value.
+                        // navigation radio button, and makes it the active tab so that its
+                        // action bar with Install appears.
                         foreach (var pair in _tabs.Where(pair => pair.Key != "Installation"))
                         {
                             pair.Value.Visibility = Visibility.Collapsed;
                         }
+                        _activeTab = "Installation";
+                        UpdateInstallationActionBarVisibility();
                         AddInfoLog("Essential software profile selected.");
                     }
                     break;
@@ -1223,7 +1226,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddInfoLog($"Installed: {installedCount}, Failed: {failedCount}, Skipped (already installed): {skippedCount}");
         AddInfoLog("=== Installation Finished ===");
 
-        string message = $"Installation completed!\n\n" +
+        string message = $"{(wasCancelled ? "Installation cancelled." : "Installation completed!")}\n\n" +
                         $"Successfully installed: {installedCount}\n" +
                         $"Failed: {failedCount}\n" +
                         $"Skipped (already installed): {skippedCount}\n" +

@@ -130,39 +130,50 @@ public sealed class FileArchiveService
         Directory.CreateDirectory(directoryName);
 
         // CreateNew makes an existing file at the destination throw instead of being overwritten.
-        // A file left by a cancelled or failed run therefore blocks the same path on the next
-        // attempt.
+        // A cancelled or failed run removes its own partial file below, so it cannot pass for a
+        // backup or block the same path on the next attempt.
         using var outputStream = new FileStream(
             fullArchivePath,
             FileMode.CreateNew,
             FileAccess.Write,
             FileShare.None);
 
-        var counts = format switch
+        ArchiveWriteCounts counts;
+
+        try
         {
-            ArchiveFormat.Zip => WriteZipArchive(
-                outputStream,
-                sources,
-                onProgress,
-                compressionLevel,
-                cancellationToken),
+            counts = format switch
+            {
+                ArchiveFormat.Zip => WriteZipArchive(
+                    outputStream,
+                    sources,
+                    onProgress,
+                    compressionLevel,
+                    cancellationToken),
 
-            ArchiveFormat.Tar => WriteTarArchive(
-                outputStream,
-                sources,
-                onProgress,
-                gzip: false,
-                cancellationToken),
+                ArchiveFormat.Tar => WriteTarArchive(
+                    outputStream,
+                    sources,
+                    onProgress,
+                    gzip: false,
+                    cancellationToken),
 
-            ArchiveFormat.TarGZip => WriteTarArchive(
-                outputStream,
-                sources,
-                onProgress,
-                gzip: true,
-                cancellationToken),
+                ArchiveFormat.TarGZip => WriteTarArchive(
+                    outputStream,
+                    sources,
+                    onProgress,
+                    gzip: true,
+                    cancellationToken),
 
-            _ => throw new ArgumentOutOfRangeException(nameof(format))
-        };
+                _ => throw new ArgumentOutOfRangeException(nameof(format))
+            };
+        }
+        catch
+        {
+            outputStream.Dispose();
+            File.Delete(fullArchivePath);
+            throw;
+        }
 
         return new FileArchiveResult(
             fullArchivePath,

@@ -49,14 +49,16 @@ public sealed class SelfUpdateService
         // backup before the move overwrites the original. The restart runs only if the target
         // exists, and "%~f0" expands to the script's own full path so that it deletes itself last.
         var script = $"@echo off\r\n" +
+            $"chcp 65001 > nul\r\n" +
             $"ping 127.0.0.1 -n 3 > nul\r\n" +
             $"copy /Y \"{current}\" \"{backup}\" > nul\r\n" +
             $"move /Y \"{downloaded}\" \"{current}\" > nul\r\n" +
             $"if exist \"{current}\" start \"\" \"{current}\"\r\n" +
             "del \"%~f0\"\r\n";
         // The script must be completely written to disk before cmd.exe is started below, since cmd
-        // reads the file as it executes.
-        File.WriteAllText(helper, script, Encoding.Default);
+        // reads the file as it executes. It is UTF-8 without a byte order mark, and its chcp line
+        // switches cmd to UTF-8 before the first path is read, so non-ASCII paths stay intact.
+        File.WriteAllText(helper, script, new UTF8Encoding(false));
 
         // The helper runs hidden with no window, and it is not awaited. It keeps running after
         // this process exits, which is what allows the executable to be replaced.

@@ -88,6 +88,19 @@ public sealed class FileArchiveTests : IDisposable
     }
 
     [Fact]
+    public async Task CancelledRunLeavesNoPartialArchiveAndTheSamePathWorksAgain()
+    {
+        var path = Path.Combine(_root, "cancelled.zip");
+        using var cancellation = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            _service.CreateArchiveAsync(_sources, path, _ => cancellation.Cancel(), cancellationToken: cancellation.Token));
+
+        Assert.False(File.Exists(path));
+        Assert.Equal(3, (await _service.CreateArchiveAsync(_sources, path, _ => { })).FilesArchived);
+    }
+
+    [Fact]
     public async Task MissingSourceIsReportedAndTheOthersAreArchived()
     {
         var progress = new List<string>();
