@@ -1215,10 +1215,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             _viewModel.Progress = ((i + 1) * 100) / total;
         }
 
-        // Cancellation is read once here. The same value then drives the status text, the log line
-        // and the summary title.
+        // Cancellation is read once here. The same value then drives the status text, which also
+        // opens the summary, the log line and the summary title.
         var wasCancelled = _installationCancellation.IsCancellationRequested;
-        _viewModel.Status = wasCancelled ? "Installation cancelled." : "Installation completed!";
+        var outcome = wasCancelled ? "Installation cancelled." : "Installation completed!";
+        _viewModel.Status = outcome;
         if (!wasCancelled)
         {
             AddSuccessLog("Installation completed!");
@@ -1226,7 +1227,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddInfoLog($"Installed: {installedCount}, Failed: {failedCount}, Skipped (already installed): {skippedCount}");
         AddInfoLog("=== Installation Finished ===");
 
-        string message = $"{(wasCancelled ? "Installation cancelled." : "Installation completed!")}\n\n" +
+        string message = $"{outcome}\n\n" +
                         $"Successfully installed: {installedCount}\n" +
                         $"Failed: {failedCount}\n" +
                         $"Skipped (already installed): {skippedCount}\n" +
