@@ -214,7 +214,7 @@ public partial class ArchiveOptionsWindow : Window, INotifyPropertyChanged
 			};
 
 	private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-		PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
 }
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -399,7 +398,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (sender is RadioButton rb)
         {
             var tag = rb.Tag as string;
-            if (tag == null || string.IsNullOrEmpty(tag)) return;
+            if (string.IsNullOrEmpty(tag)) return;
 
             foreach (var tab in _tabs.Values)
             {

@@ -1,9 +1,7 @@
-using System.Buffers;
 using System.Formats.Tar;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
 using ZensaRia.Models;
