@@ -458,15 +458,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private void ProfileButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement button ||
-            button.Tag is not string languageKey ||
+            button.Tag is not string profileId ||
             _viewModel is null)
         {
             return;
         }
 
-        if (_viewModel.ApplyProfile(languageKey))
+        if (_viewModel.ApplyProfile(profileId))
         {
-            AddInfoLog("Installation profile selected: " + languageKey + ".");
+            AddInfoLog("Installation profile selected: " + profileId + ".");
         }
     }
 
